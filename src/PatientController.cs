@@ -93,7 +93,7 @@ namespace DPMService.Controllers
         public void Post(string id, string charge)
         {
             dbhelper dbsql = new dbhelper();
-            dbsql.Get_Tabeldata_for_Update("Select top 1 * from [Patient] where id=-1", false, true);
+            dbsql.Get_Tabeldata_for_Update("Select top 1 * from [PatChargeLog] where id=-1", false, true);
             var dr = dbsql.dsdaten.Tables[0].NewRow();
             dr[1] = id;
             dr[2] = charge.ToString();
@@ -112,6 +112,8 @@ namespace DPMService.Controllers
             dbhelper dbsql = new dbhelper();
             dbsql.Get_Tabeldata_for_Update("Select top 1 * from Patient where id=" + id.ToString(), false, true);
             var dr = dbsql.dsdaten.Tables[0].Rows[0];
+            secretkey = get_headerinfo("SecKey");
+            Service_View_Pat.Pat = dbsql.Get_Tabledata(get_sql("Select dbo.encrypt('&seckey&',@p0)"), false, true, Service_View_Pat.Pat).Rows[0][0] as string;
             Service_View_Pat.GetType().GetProperties().ToList<System.Reflection.PropertyInfo>().ForEach(f => {
                 try
                 {

@@ -7,6 +7,7 @@ using Xunit;
 public class PatientTests
 {
     static readonly HttpClient client = new WebApplicationFactory<Program>().CreateClient();
+    static PatientTests() { } // starts the service, which sets the connection string, before Sql runs
     readonly string name = Guid.NewGuid().ToString("N")[..10];
 
     static object Sql(string sql, params object[] values)
@@ -20,16 +21,16 @@ public class PatientTests
 
     int AddPatient()
     {
-        client.PostAsync("api/Patient/" + name + ",12.50", null).Result.EnsureSuccessStatusCode();
-        return (int)Sql("select ID from Patient where Pat=@p0", name);
+        return Convert.ToInt32(Sql("insert into Patient (Pat) values (@p0); select last_insert_id()", name));
     }
 
     [Fact]
-    public void PostIdCharge_AddsRowThatGetLists()
+    public void PostIdCharge_LogsChargeAndLeavesPatientAsGetListsIt()
     {
-        AddPatient();
-        Assert.Contains(client.GetFromJsonAsync<List<Patient>>("api/Patient").Result, p => p.Pat == name);
-        Assert.Equal("12.50", Sql("select Charge from Patient where Pat=@p0", name));
+        int id = AddPatient();
+        client.PostAsync("api/Patient/" + id + ",12.50", null).Result.EnsureSuccessStatusCode();
+        Assert.Contains(client.GetFromJsonAsync<List<Patient>>("api/Patient").Result, p => p.ID == id && p.Pat == name);
+        Assert.Equal("12.50", Sql("select Charge from PatChargeLog where PatID=@p0", id));
     }
 
     [Fact]
@@ -43,11 +44,13 @@ public class PatientTests
     }
 
     [Fact]
-    public void Put_ChangesPat()
+    public void Put_ChangesPatEncryptedWithSecKey()
     {
         int id = AddPatient();
-        client.PutAsJsonAsync("api/Patient/" + id, new Patient { ID = id, Pat = name + "x" }).Result.EnsureSuccessStatusCode();
-        Assert.Equal(name + "x", client.GetFromJsonAsync<List<Patient>>("api/Patient/" + id).Result.Single().Pat);
+        var request = new HttpRequestMessage(HttpMethod.Put, "api/Patient/" + id) { Content = JsonContent.Create(new Patient { ID = id, Pat = name + "x" }) };
+        request.Headers.Add("SecKey", "geheim");
+        client.SendAsync(request).Result.EnsureSuccessStatusCode();
+        Assert.Equal(Sql("select dbo.encrypt(@p0, @p1)", "geheim", name + "x"), client.GetFromJsonAsync<List<Patient>>("api/Patient/" + id).Result.Single().Pat);
     }
 
     [Fact]

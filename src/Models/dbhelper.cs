@@ -29,10 +29,12 @@ namespace DPMService.Models
             return dt.Rows.Count > 0 ? dt.Rows[0][0].ToString() : "";
         }
 
-        public DataTable Get_Tabledata(string sql, bool storedproc, bool issql)
+        public DataTable Get_Tabledata(string sql, bool storedproc, bool issql, params object[] values)
         {
             DataTable dt = new DataTable();
-            get_adapter(sql, storedproc, issql).Fill(dt);
+            MySqlDataAdapter da = get_adapter(sql, storedproc, issql);
+            for (int i = 0; i < values.Length; i++) da.SelectCommand.Parameters.AddWithValue("@p" + i, values[i]);
+            da.Fill(dt);
             return dt;
         }
 
