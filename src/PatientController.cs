@@ -111,6 +111,11 @@ namespace DPMService.Controllers
         {
             dbhelper dbsql = new dbhelper();
             dbsql.Get_Tabeldata_for_Update("Select top 1 * from Patient where id=" + id.ToString(), false, true);
+            if (dbsql.dsdaten.Tables[0].Rows.Count == 0)
+            {
+                Response.StatusCode = 404;
+                return;
+            }
             var dr = dbsql.dsdaten.Tables[0].Rows[0];
             secretkey = get_headerinfo("SecKey");
             Service_View_Pat.Pat = dbsql.Get_Tabledata(get_sql("Select dbo.encrypt('&seckey&',@p0)"), false, true, Service_View_Pat.Pat).Rows[0][0] as string;
@@ -141,6 +146,11 @@ namespace DPMService.Controllers
         {
             dbhelper dbsql = new dbhelper();
             dbsql.Get_Tabeldata_for_Update("Select top 1 * from [patient] where id=" + id.ToString(), false, true);
+            if (dbsql.dsdaten.Tables[0].Rows.Count == 0)
+            {
+                Response.StatusCode = 404;
+                return;
+            }
             var dr = dbsql.dsdaten.Tables[0].Rows[0];
             dr["Aktiv"] = false;
             dr["mutiert_am"] = DateTime.Now;
