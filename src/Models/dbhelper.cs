@@ -22,10 +22,7 @@ namespace DPMService.Models
 
         public string Get_TablePraefix(string apikey)
         {
-            MySqlDataAdapter da = get_adapter("Select Praefix from Mandant where ApiKey=@apikey", false, true);
-            da.SelectCommand.Parameters.AddWithValue("@apikey", apikey);
-            DataTable dt = new DataTable();
-            da.Fill(dt);
+            DataTable dt = Get_Tabledata("Select Praefix from Mandant where ApiKey=@p0", false, true, apikey);
             return dt.Rows.Count > 0 ? dt.Rows[0][0].ToString() : "";
         }
 
